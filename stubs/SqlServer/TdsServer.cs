@@ -33,7 +33,7 @@ namespace OAuthBussiness.Stubs.SqlServer
                 using (SqliteConnection connection = new SqliteConnection(connectionString))
                 {
                     connection.Open();
-                    SqliteCommand command = connection.CreateCommand();
+                    using SqliteCommand command = connection.CreateCommand();
                     command.CommandText = File.ReadAllText(schemaFile);
                     command.ExecuteNonQuery();
                 }
@@ -154,7 +154,7 @@ namespace OAuthBussiness.Stubs.SqlServer
                 position += length == 0xFFFF ? 0 : length;
             }
 
-            SqliteCommand command = connection.CreateCommand();
+            using SqliteCommand command = connection.CreateCommand();
             command.Transaction = transaction;
             command.CommandText = parameters[0].Value.Replace("ISNULL(", "IFNULL(");
             for (int i = 2; i < parameters.Count; i++)
