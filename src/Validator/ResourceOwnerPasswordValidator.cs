@@ -94,7 +94,7 @@ namespace OAuthBussiness.Validator
                     if (dbUser == null)
                     {
                         string id = Guid.NewGuid().ToString();
-                        if (connection.Execute(@"INSERT INTO Tb_User(Id, Mobile, Pwd) VALUES(@Id, @Mobile, @Pwd)", new { Id = id, Mobile = user.Mobile, Pwd = "123456" }, transaction) <= 0)
+                        if (connection.Execute(@"INSERT INTO Tb_User(Id, Mobile, Pwd) VALUES(@Id, @Mobile, @Pwd)", new { Id = id, Mobile = user.Mobile, Pwd = user.Password }, transaction) <= 0)
                         {
                             transaction.Rollback();
                             return null;
@@ -108,6 +108,12 @@ namespace OAuthBussiness.Validator
                             transaction.Rollback();
                             return null;
                         }
+                    }
+
+                    if (dbUser.Pwd != user.Password)
+                    {
+                        transaction.Rollback();
+                        return null;
                     }
 
                     dbUser.UnionId = user.UnionId;
@@ -133,7 +139,7 @@ namespace OAuthBussiness.Validator
                 catch(Exception e)
                 {
                     transaction.Rollback();
-                    return null;
+                    throw;
                 }
             }
         }
@@ -153,6 +159,8 @@ namespace OAuthBussiness.Validator
             public string Mobile { get; set; }
 
             public string Password { get; set; }
+
+            public string Pwd { get; set; }
 
             public string UnionId { get; set; }
 

@@ -67,13 +67,13 @@ namespace OAuthBussiness.Tests
             return (response.StatusCode, JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement);
         }
 
-        Task<(HttpStatusCode Status, JsonElement Body)> Login(string clientId, string mobile, string unionid = "union1", string scope = null, bool withOpenId = true)
+        Task<(HttpStatusCode Status, JsonElement Body)> Login(string clientId, string mobile, string unionid = "union1", string scope = null, bool withOpenId = true, string password = "secret")
         {
             Dictionary<string, string> form = new Dictionary<string, string>
             {
                 ["grant_type"] = "password", ["client_id"] = clientId, ["client_secret"] = "CLIENT_SECRET",
                 ["scope"] = (scope ?? clientId.Substring(3)) + " offline_access openid profile",
-                ["username"] = mobile, ["password"] = "secret", ["appid"] = "wxapp", ["unionid"] = unionid
+                ["username"] = mobile, ["password"] = password, ["appid"] = "wxapp", ["unionid"] = unionid
             };
             if (withOpenId)
             {
@@ -115,7 +115,7 @@ namespace OAuthBussiness.Tests
             Assert.Equal("13800000001", claims.GetProperty("phone_number_verified").GetString());
             Assert.Equal(new[] { "wxapp", "open1", "union1" }, new[] { "appid", "openid", "unionid" }.Select(c => claims.GetProperty(c).GetString()));
             Assert.Equal(new[] { "wuye", "shop", "service", "dichan" }, claims.GetProperty("role").EnumerateArray().Select(r => r.GetString()));
-            Assert.Equal(new[] { id + "|123456" }, server.Rows("SELECT Id, Pwd FROM Tb_User WHERE Mobile = '13800000001'"));
+            Assert.Equal(new[] { id + "|secret" }, server.Rows("SELECT Id, Pwd FROM Tb_User WHERE Mobile = '13800000001'"));
             Assert.Equal(new[] { "union1|wxapp|open1" }, server.Rows($"SELECT UnionId, AppId, OpenId FROM Tb_User_Wx WHERE UserId = '{id}'"));
         }
 
@@ -127,6 +127,11 @@ namespace OAuthBussiness.Tests
             (HttpStatusCode status, JsonElement body) = await Login("tw.wuye", "13800000002", "union2");
             Assert.Equal(id, Id(body));
             Assert.Equal(new[] { "union2" }, server.Rows($"SELECT UnionId FROM Tb_User_Wx WHERE UserId = '{id}'"));
+
+            // Another password than the one the user was created with is refused.
+            (status, body) = await Login("tw.wuye", "13800000002", password: "123456");
+            Assert.Equal(HttpStatusCode.BadRequest, status);
+            Assert.Equal("invalid_grant", body.GetProperty("error").GetString());
 
             // A deleted user is not matched: a new one is created.
             server.Rows("INSERT INTO Tb_User(Id, Mobile, Pwd, IsDelete) VALUES('deleted', '13800000003', 'x', 1)");
