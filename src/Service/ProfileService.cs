@@ -19,9 +19,7 @@ namespace OAuthBussiness.Service
         {
             try
             {
-                List<System.Security.Claims.Claim> claims = context.Subject.Claims.ToList();
-
-                context.IssuedClaims = claims.ToList();
+                context.IssuedClaims = context.Subject.Claims.ToList();
             }
             catch (Exception e) { }
         }
