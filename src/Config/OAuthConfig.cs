@@ -33,7 +33,7 @@ namespace OAuthBussiness.Config
                         ClientName="TW Wuye Clent",
                         ClientSecrets =
                         {
-                            new Secret(IdentityServer4.Models.HashExtensions.Sha256("CLIENT_SECRET"))
+                            new Secret("CLIENT_SECRET".Sha256())
                         },
                         AccessTokenType = AccessTokenType.Jwt,
                         AllowedGrantTypes = GrantTypes.ResourceOwnerPassword,
@@ -50,7 +50,7 @@ namespace OAuthBussiness.Config
                         ClientName="TW Shop Clent",
                         ClientSecrets =
                         {
-                            new Secret(IdentityServer4.Models.HashExtensions.Sha256("CLIENT_SECRET"))
+                            new Secret("CLIENT_SECRET".Sha256())
                         },
                         AccessTokenType = AccessTokenType.Jwt,
                         AllowedGrantTypes = GrantTypes.ResourceOwnerPassword,
@@ -67,7 +67,7 @@ namespace OAuthBussiness.Config
                         ClientName="TW Service Clent",
                         ClientSecrets =
                         {
-                            new Secret(IdentityServer4.Models.HashExtensions.Sha256("CLIENT_SECRET"))
+                            new Secret("CLIENT_SECRET".Sha256())
                         },
                         AccessTokenType = AccessTokenType.Jwt,
                         AllowedGrantTypes = GrantTypes.ResourceOwnerPassword,
@@ -84,7 +84,7 @@ namespace OAuthBussiness.Config
                         ClientName="TW Service Clent",
                         ClientSecrets =
                         {
-                            new Secret(IdentityServer4.Models.HashExtensions.Sha256("CLIENT_SECRET"))
+                            new Secret("CLIENT_SECRET".Sha256())
                         },
                         AccessTokenType = AccessTokenType.Jwt,
                         AllowedGrantTypes = GrantTypes.ResourceOwnerPassword,
