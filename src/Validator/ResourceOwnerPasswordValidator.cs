@@ -46,7 +46,7 @@ namespace OAuthBussiness.Validator
                     {"data", null },
                 };
 
-                context.Result = new GrantValidationResult(TokenRequestErrors.InvalidGrant, "invalid custom credential", customResponse); ;
+                context.Result = new GrantValidationResult(TokenRequestErrors.InvalidGrant, "invalid custom credential", customResponse);
                 return;
             }
 
